@@ -1,4 +1,4 @@
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.SharePoint.Client;
 using SharepointDownloadCustom;
 using System;
