@@ -91,23 +91,23 @@ namespace Microsoft.SharePoint.Client
         public ClientResult<Stream> OpenBinaryStream()
         {
             ClientResult<Stream> result = new ClientResult<Stream>();
-            m_Context.Queue.Add(delegate { result.Value = new MemoryStream(Read()); });
+            m_Context.Queue.Add(delegate { result.Value = new MemoryStream(System.IO.File.ReadAllBytes(SitePath())); });
             return result;
         }
 
         internal void Fetch()
         {
-            Length = Read().Length;
+            Length = new FileInfo(SitePath()).Length;
             Name = Path.GetFileName(m_Path);
         }
 
-        private byte[] Read()
+        private string SitePath()
         {
             if (!m_Path.StartsWith(m_Folder, StringComparison.Ordinal))
             {
                 throw new UnauthorizedAccessException("Access denied: " + m_Path + " lies outside the site.");
             }
-            return System.IO.File.ReadAllBytes(m_Path);
+            return m_Path;
         }
     }
 
