@@ -92,6 +92,10 @@ namespace SharepointDownloadCustom
                     Uri currentWebsiteUri = new Uri(siteUrl);
 
                     fullUri = new Uri(currentWebsiteUri, filePath);
+                    if (!currentWebsiteUri.IsBaseOf(fullUri))
+                    {
+                        throw new UnauthorizedAccessException("The path lies outside the site.");
+                    }
 
                     var file = loginContext.Web.GetFileByServerRelativeUrl(fullUri.AbsolutePath);
                     ClientResult<System.IO.Stream> str = file.OpenBinaryStream();
@@ -121,12 +125,15 @@ namespace SharepointDownloadCustom
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine("Requested file could not be downloaded.");
                 sb.AppendLine("<br /><br />Required Information:");
-                sb.AppendLine(string.Format("<br /><br />{0}: {1}", "Absolute URL", fullUri != null ? fullUri.AbsolutePath : string.Empty));
-                sb.AppendLine(string.Format("<br /><br />{0}: {1}", "Original URL", fullUri != null ? fullUri.OriginalString : string.Empty));
-                sb.AppendLine(string.Format("<br /><br />{0}: {1}", "Inner Message",exc.InnerException != null ? exc.InnerException.ToString() : string.Empty));
-                sb.AppendLine(string.Format("<br /><br />{0}: {1}", "Message",exc.Message ?? string.Empty));
-                sb.AppendLine(string.Format("<br /><br />{0}: {1}", "Stake Trac",exc.StackTrace ?? string.Empty));
-                sb.AppendLine(string.Format("<br /><br />{0}: {1}", "Exception", exc.ToString()));
+                sb.AppendLine(string.Format("<br /><br />{0}: {1}", "Absolute URL", HttpUtility.HtmlEncode(fullUri != null ? fullUri.AbsolutePath : string.Empty)));
+                sb.AppendLine(string.Format("<br /><br />{0}: {1}", "Original URL", HttpUtility.HtmlEncode(fullUri != null ? fullUri.OriginalString : string.Empty)));
+                if (context.IsDebuggingEnabled)
+                {
+                    sb.AppendLine(string.Format("<br /><br />{0}: {1}", "Inner Message", HttpUtility.HtmlEncode(exc.InnerException != null ? exc.InnerException.ToString() : string.Empty)));
+                    sb.AppendLine(string.Format("<br /><br />{0}: {1}", "Message", HttpUtility.HtmlEncode(exc.Message ?? string.Empty)));
+                    sb.AppendLine(string.Format("<br /><br />{0}: {1}", "Stake Trac", HttpUtility.HtmlEncode(exc.StackTrace ?? string.Empty)));
+                    sb.AppendLine(string.Format("<br /><br />{0}: {1}", "Exception", HttpUtility.HtmlEncode(exc.ToString())));
+                }
 
                 context.Response.Write(sb.ToString());
             }
