@@ -1,11 +1,11 @@
 using CommonServiceLocator;
+using Microsoft.Extensions.Configuration;
 using Microsoft.SharePoint.Client;
 using SharepointDownloadCustom;
 using System;
 using System.Security;
 using System.Text;
 using System.Web;
-using AppConfiguration = Microsoft.Extensions.Configuration.IConfigurationRoot;
 
 namespace SharepointDownloadCustom
 {
@@ -20,7 +20,7 @@ namespace SharepointDownloadCustom
     {
         private int m_RequestTimeout = 10000;
 
-        public AppConfiguration configuration = ServiceLocator.Current.GetInstance<AppConfiguration>();
+        public IConfigurationRoot configuration = ServiceLocator.Current.GetInstance<IConfigurationRoot>();
 
         /// <summary>
         /// Overriding the Isreusable parameter and passing it as false.
