@@ -1,7 +1,6 @@
 using CommonServiceLocator;
 using Microsoft.Extensions.Configuration;
 using Microsoft.SharePoint.Client;
-using SharepointDownloadCustom;
 using System;
 using System.Security;
 using System.Text;
@@ -39,7 +38,6 @@ namespace SharepointDownloadCustom
         /// </summary>
         public void ProcessRequest(HttpContext context)
         {
-            Guid myId = Guid.Empty;
             string filePath = string.Empty;
             string username = string.Empty;
             string password = string.Empty;
